@@ -151,13 +151,10 @@ namespace Solvatec.Data
         #endregion
 
         #region Events
-        public delegate void SelectorCustomEventHandler(object sender, CustomEventArgs e);
         public event SelectorCustomEventHandler customEvent;
 
-        public delegate void SelectionMadeEventHandler<T>(object sender, SelectionMadeEventArgs<T> e);
         public event SelectionMadeEventHandler<T> selectionMadeEvent;
 
-        public delegate void SelectionChangedEventHandler<T>(object sender, SelectionChangedEventArgs<T> e);
         public event SelectionChangedEventHandler<T> selectionChangedEvent;
         #endregion
 
