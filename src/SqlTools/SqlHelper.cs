@@ -189,6 +189,34 @@ SELECT ORDINAL_POSITION, COLUMN_NAME, COLUMN_DEFAULT, IS_NULLABLE, DATA_TYPE
         public string ColumnDefault { get; set; }
         public bool IsNullable { get; set; }
         public SqlDbType DataType { get; set; }
-        public string CliType { get { return "";} }
+        /// <summary>
+        /// The CLR type name that values of DataType read as, e.g. System.Int32 for Int.
+        /// </summary>
+        public string CliType
+        {
+            get
+            {
+                switch (DataType)
+                {
+                    case SqlDbType.Bit:
+                        return typeof(bool).FullName;
+                    case SqlDbType.DateTime:
+                        return typeof(DateTime).FullName;
+                    case SqlDbType.Decimal:
+                        return typeof(decimal).FullName;
+                    case SqlDbType.Int:
+                        return typeof(int).FullName;
+                    case SqlDbType.NChar:
+                    case SqlDbType.NVarChar:
+                    case SqlDbType.VarChar:
+                        return typeof(string).FullName;
+                    case SqlDbType.Timestamp:
+                    case SqlDbType.VarBinary:
+                        return typeof(byte[]).FullName;
+                    default:
+                        return "";
+                }
+            }
+        }
     }
 }
