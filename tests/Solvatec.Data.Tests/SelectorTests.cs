@@ -95,6 +95,11 @@ namespace Solvatec.Data.Tests
             Box("Category").Focus();
             Box("Category").Text = "t";
             Assert.Equal("Name=,Category=t", selector.Filters.Last());
+
+            int width = Box("Name").Width;
+            selector.Width += 100;
+            Assert.Equal(width + 50, Box("Name").Width);
+            Assert.Equal(Box("Name").Right + 6, Box("Category").Left);
         }
 
         [Fact]
