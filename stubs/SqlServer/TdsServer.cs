@@ -360,14 +360,14 @@ namespace SqlServerStandIn
         /// <summary>Fills the attached INFORMATION_SCHEMA from SQLite's own catalog of the database.</summary>
         private void FillInformationSchema()
         {
-            const string objects = "FROM main.sqlite_master m WHERE m.type IN ('table', 'view') AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\'";
+            const string objects = " WHERE m.type IN ('table', 'view') AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\'";
             using (SQLiteCommand cmd = new SQLiteCommand(
                 "DELETE FROM INFORMATION_SCHEMA.TABLES; DELETE FROM INFORMATION_SCHEMA.COLUMNS;" +
-                "INSERT INTO INFORMATION_SCHEMA.TABLES SELECT @catalog, 'dbo', m.name, CASE m.type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END " + objects + ";" +
+                "INSERT INTO INFORMATION_SCHEMA.TABLES SELECT @catalog, 'dbo', m.name, CASE m.type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END FROM main.sqlite_master m" + objects + ";" +
                 "INSERT INTO INFORMATION_SCHEMA.COLUMNS SELECT @catalog, 'dbo', m.name, p.name, p.cid + 1, p.dflt_value, " +
                 "CASE WHEN p.\"notnull\" OR p.pk THEN 'NO' ELSE 'YES' END, " +
                 "lower(trim(CASE WHEN instr(p.type, '(') > 0 THEN substr(p.type, 1, instr(p.type, '(') - 1) ELSE p.type END)) " +
-                "FROM main.sqlite_master m, pragma_table_info(m.name) p WHERE m.type IN ('table', 'view') AND m.name NOT LIKE 'sqlite\\_%' ESCAPE '\\'",
+                "FROM main.sqlite_master m, pragma_table_info(m.name) p" + objects,
                 db, transaction))
             {
                 cmd.Parameters.AddWithValue("@catalog", database);
@@ -618,17 +618,16 @@ namespace SqlServerStandIn
         {
             const int size = 4096 - 8;
             byte packet = 1;
-            for (int offset = 0; offset < answer.Length || offset == 0; offset += size, packet++)
+            int offset = 0;
+            do
             {
                 int length = Math.Min(size, answer.Length - offset);
                 bool last = offset + length >= answer.Length;
-                stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 51, packet, 0 }, 0, 8);
+                stream.Write(new byte[] { 0x04, (byte)(last ? 1 : 0), (byte)((length + 8) >> 8), (byte)(length + 8), 0, 51, packet++, 0 }, 0, 8);
                 stream.Write(answer, offset, length);
-                if (last)
-                {
-                    break;
-                }
+                offset += length;
             }
+            while (offset < answer.Length);
         }
     }
 }
