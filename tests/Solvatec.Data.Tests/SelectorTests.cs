@@ -69,8 +69,8 @@ namespace Solvatec.Data.Tests
             selector.selectionMadeEvent += new SelectionMadeEventHandler<Product>((s, e) => made.Add(e.Selection));
             selector.selectionChangedEvent += new SelectionChangedEventHandler<Product>((s, e) => changed.Add(e.Selection));
             selector.Show();
-            selector.Activate();
             Application.DoEvents();
+            Box(columns[0]).Focus();
         }
 
         private TextBox Box(string column)
@@ -92,7 +92,6 @@ namespace Solvatec.Data.Tests
             Assert.Equal(1, selector.Loads);
             Assert.Equal(3, selector.Grid.Rows.Count);
 
-            Box("Category").Focus();
             Box("Category").Text = "t";
             Assert.Equal("Name=,Category=t", selector.Filters.Last());
 
@@ -106,7 +105,6 @@ namespace Solvatec.Data.Tests
         public void ArrowsMoveTheRowAndReturnSelectsIt()
         {
             Open(false, "Name");
-            Box("Name").Focus();
             selector.Press(Keys.Down);
             Assert.Equal("Nut", changed.Last().Name);
             Assert.Equal("Nut", selector.Label);
@@ -126,7 +124,6 @@ namespace Solvatec.Data.Tests
         public void HandledKeySelectsAndReloads()
         {
             Open(false, "Name");
-            Box("Name").Focus();
             selector.Press(Keys.F2);
             Assert.Equal("Saw", made.Single().Name);
             Assert.Equal("Saw", selector.SelectedItem.Name);
@@ -137,7 +134,6 @@ namespace Solvatec.Data.Tests
         public void AutoCloseClosesOnEscapeWithNoSelection()
         {
             Open(true, "Name");
-            Box("Name").Focus();
             selector.Press(Keys.Escape);
             Assert.False(selector.Visible);
             Assert.Empty(made);
