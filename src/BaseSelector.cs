@@ -269,9 +269,9 @@ namespace Solvatec.Data
             T filter = HandleKeydown(sender, extEvent);
             bool selectionMade = extEvent.Handled;
 
-            // Return not handled by the subclass selects the current row; it is null when the list
-            // is empty.
-            if (extEvent.KeyCode == Keys.Return && !extEvent.Handled)
+            // Return not handled by the subclass selects the current row; an empty list selects
+            // nothing.
+            if (extEvent.KeyCode == Keys.Return && !extEvent.Handled && bindingSource.Current != null)
             {
                 filter = (T)bindingSource.Current;
                 selectionMade = true;

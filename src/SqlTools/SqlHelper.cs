@@ -89,8 +89,8 @@ SELECT ORDINAL_POSITION, COLUMN_NAME, COLUMN_DEFAULT, IS_NULLABLE, DATA_TYPE
                         List<Column> ret = new List<Column>();
                         while (rdr.Read())
                         {
-                            // COLUMN_DEFAULT is nullable and maps to null; an unlisted data type
-                            // throws ArgumentException and aborts the whole list.
+                            // COLUMN_DEFAULT is nullable and maps to null; a data type that names no
+                            // SqlDbType throws ArgumentException and aborts the whole list.
                             ret.Add(new Column(rdr.GetInt32(0), rdr.GetString(1), rdr.IsDBNull(2) ? null : rdr.GetString(2), GetBool(rdr.GetString(3)), GetDbType(rdr.GetString(4))));
                         }
                         return ret;
@@ -128,7 +128,8 @@ SELECT ORDINAL_POSITION, COLUMN_NAME, COLUMN_DEFAULT, IS_NULLABLE, DATA_TYPE
         }
 
         /// <summary>
-        /// Only the types listed below are recognised; any other, such as bigint, throws.
+        /// Reads a DATA_TYPE as the SqlDbType of the same name, numeric and sql_variant included;
+        /// any other, such as geography, throws.
         /// </summary>
         private SqlDbType GetDbType(string input)
         {
@@ -152,7 +153,16 @@ SELECT ORDINAL_POSITION, COLUMN_NAME, COLUMN_DEFAULT, IS_NULLABLE, DATA_TYPE
                     return SqlDbType.VarBinary;
                 case "varchar":
                     return SqlDbType.VarChar;
+                case "numeric":
+                    return SqlDbType.Decimal;
+                case "sql_variant":
+                    return SqlDbType.Variant;
                 default:
+                    SqlDbType type;
+                    if (Enum.TryParse(input, true, out type))
+                    {
+                        return type;
+                    }
                     throw new ArgumentException("Unexpected value encountered");
             }
         }
@@ -201,17 +211,46 @@ SELECT ORDINAL_POSITION, COLUMN_NAME, COLUMN_DEFAULT, IS_NULLABLE, DATA_TYPE
                     case SqlDbType.Bit:
                         return typeof(bool).FullName;
                     case SqlDbType.DateTime:
+                    case SqlDbType.SmallDateTime:
+                    case SqlDbType.Date:
+                    case SqlDbType.DateTime2:
                         return typeof(DateTime).FullName;
+                    case SqlDbType.DateTimeOffset:
+                        return typeof(DateTimeOffset).FullName;
+                    case SqlDbType.Time:
+                        return typeof(TimeSpan).FullName;
                     case SqlDbType.Decimal:
+                    case SqlDbType.Money:
+                    case SqlDbType.SmallMoney:
                         return typeof(decimal).FullName;
+                    case SqlDbType.TinyInt:
+                        return typeof(byte).FullName;
+                    case SqlDbType.SmallInt:
+                        return typeof(short).FullName;
                     case SqlDbType.Int:
                         return typeof(int).FullName;
+                    case SqlDbType.BigInt:
+                        return typeof(long).FullName;
+                    case SqlDbType.Real:
+                        return typeof(float).FullName;
+                    case SqlDbType.Float:
+                        return typeof(double).FullName;
+                    case SqlDbType.UniqueIdentifier:
+                        return typeof(Guid).FullName;
+                    case SqlDbType.Variant:
+                        return typeof(object).FullName;
+                    case SqlDbType.Char:
                     case SqlDbType.NChar:
                     case SqlDbType.NVarChar:
                     case SqlDbType.VarChar:
+                    case SqlDbType.Text:
+                    case SqlDbType.NText:
+                    case SqlDbType.Xml:
                         return typeof(string).FullName;
                     case SqlDbType.Timestamp:
+                    case SqlDbType.Binary:
                     case SqlDbType.VarBinary:
+                    case SqlDbType.Image:
                         return typeof(byte[]).FullName;
                     default:
                         return "";

@@ -38,6 +38,9 @@ namespace Solvatec.Data.Tests
         protected override void FilterChanged(Dictionary<string, string> filter)
         {
             Filters.Add(string.Join(",", filter.Select(f => f.Key + "=" + f.Value)));
+            string name;
+            filter.TryGetValue("Name", out name);
+            bindingSource.DataSource = Rows.Where(r => r.Name.Contains(name ?? "")).ToList();
         }
 
         protected override void UpdateDisplay(Product currentItem)
@@ -114,10 +117,17 @@ namespace Solvatec.Data.Tests
             Assert.Equal("Nut", selector.SelectedItem.Name);
 
             selector.Press(Keys.End);
-            typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(selector.Grid, new object[] { EventArgs.Empty });
+            MethodInfo doubleClick = typeof(Control).GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance);
+            doubleClick.Invoke(selector.Grid, new object[] { EventArgs.Empty });
             Assert.Equal("Saw", selector.SelectedItem.Name);
             Assert.True(selector.Visible);
+
+            // With every row filtered out, Return and a double-click choose nothing.
+            Box("Name").Text = "zzz";
+            selector.Press(Keys.Return);
+            doubleClick.Invoke(selector.Grid, new object[] { EventArgs.Empty });
+            Assert.Equal(2, made.Count);
+            Assert.Equal("Saw", selector.SelectedItem.Name);
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace Solvatec.Data.Tests
                 dao.ExecuteNonQuery("CREATE TABLE Customer (Id int NOT NULL, Name nvarchar(50) NOT NULL, Active bit DEFAULT 1, " +
                                     "Joined datetime, Balance decimal(10,2), Code nchar(4), Note varchar(20), Photo varbinary(100), Version timestamp)");
                 dao.ExecuteNonQuery("CREATE VIEW ActiveCustomer AS SELECT Id, Name FROM Customer WHERE Active = 1");
-                dao.ExecuteNonQuery("CREATE TABLE Ledger (Amount bigint)");
+                dao.ExecuteNonQuery("CREATE TABLE Ledger (Amount bigint, Code char(3), Rate float, Booked date, Total numeric(10,2))");
             }
         }
 
@@ -52,9 +52,10 @@ namespace Solvatec.Data.Tests
         }
 
         [Fact]
-        public void AnUnlistedColumnTypeThrows()
+        public void GetColumnsReadsTheOtherOrdinaryTypes()
         {
-            Assert.Throws<ArgumentException>(() => helper.GetColumns("Ledger"));
+            var columns = helper.GetColumns("Ledger").Select(c => c.DataType + "|" + c.CliType);
+            Assert.Equal(new[] { "BigInt|System.Int64", "Char|System.String", "Float|System.Double", "Date|System.DateTime", "Decimal|System.Decimal" }, columns);
         }
     }
 }
