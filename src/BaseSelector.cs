@@ -195,7 +195,7 @@ namespace Solvatec.Data
                 // wide grid and 3 columns gives (568 - 12) / 3 = 185 each.
                 int width = (dgvData.Width - ((columns.Count - 1) * 6)) / columns.Count;
                 int left = 12;
-                TextBox firstTB = new TextBox();
+                TextBox firstTB = null;
                 for (int i = 0; i < columns.Count; i++)
                 {
                     tb = new TextBox();
@@ -210,7 +210,6 @@ namespace Solvatec.Data
                     Controls.Add(tb);
                     tb.TextChanged += new EventHandler(txtSearch_TextChanged);
                     left += width + 6;
-                    tb.TabIndex = i;
 
                     // Throws ArgumentException on duplicate column names, because each name is a
                     // dictionary key.
@@ -266,21 +265,21 @@ namespace Solvatec.Data
             extEvent.ReloadData = false;
             extEvent.Handled = false;
 
-            T filter = HandleKeydown(sender, extEvent);
+            T selection = HandleKeydown(sender, extEvent);
             bool selectionMade = extEvent.Handled;
 
             // Return not handled by the subclass selects the current row; an empty list selects
             // nothing.
             if (extEvent.KeyCode == Keys.Return && !extEvent.Handled && bindingSource.Current != null)
             {
-                filter = (T)bindingSource.Current;
+                selection = (T)bindingSource.Current;
                 selectionMade = true;
             }
 
             if (selectionMade)
             {
-                currentItem = filter;
-                OnSelectionMade(new SelectionMadeEventArgs<T>(filter));
+                currentItem = selection;
+                OnSelectionMade(new SelectionMadeEventArgs<T>(selection));
             }
             if (extEvent.ReloadData)
             {
