@@ -197,8 +197,7 @@ namespace Solvatec.Data.DAO
                 log.Debug(output);
 
                 // The reader holds the shared connection until the caller closes it.
-                SQLiteDataReader rdr = cmd.ExecuteReader();
-                return rdr;
+                return cmd.ExecuteReader();
             }
             catch (SQLiteException exc)
             {

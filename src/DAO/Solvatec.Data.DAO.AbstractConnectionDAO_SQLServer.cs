@@ -81,7 +81,7 @@ namespace Solvatec.Data.DAO
         /// </summary>
         public object ExecuteScalar(IDbCommand cmd, IList<IDataParameter> parameters)
         {
-            object o;
+            object result;
             try
             {
                 // Commands may be built without a connection because they are rebound here.
@@ -105,16 +105,13 @@ namespace Solvatec.Data.DAO
 
                 // Returns the first column of the first row. The result is null when there are no
                 // rows and DBNull.Value when that cell is NULL.
-                o = cmd.ExecuteScalar();
+                result = cmd.ExecuteScalar();
             }
             catch (SqlException)
             {
                 throw;
             }
-            finally
-            {
-            }
-            return o;
+            return result;
         }
 
         /// <summary>
@@ -170,9 +167,6 @@ namespace Solvatec.Data.DAO
             {
                 throw;
             }
-            finally
-            {
-            }
             return dr;
         }
 
@@ -225,9 +219,6 @@ namespace Solvatec.Data.DAO
             catch (SqlException)
             {
                 throw;
-            }
-            finally
-            {
             }
             return rows;
         }
