@@ -240,6 +240,25 @@ namespace SqlServerStandIn
         private static object ReadValue(byte[] m, ref int pos)
         {
             byte type = m[pos++];
+            if (type == 0x6A || type == 0x6C)
+            {
+                // DECIMALN, NUMERICN: maximum length, precision, scale; then length, sign (1 positive)
+                // and the magnitude as a little-endian integer, scaled; length 0 is NULL.
+                byte scale = m[pos + 2];
+                int length = m[pos + 3];
+                pos += 4 + length;
+                if (length == 0)
+                {
+                    return DBNull.Value;
+                }
+                int start = pos - length + 1;
+                int[] magnitude = new int[3];
+                for (int i = 0; i < 3 && 4 * i < length - 1; i++)
+                {
+                    magnitude[i] = BitConverter.ToInt32(m, start + 4 * i);
+                }
+                return new decimal(magnitude[0], magnitude[1], magnitude[2], m[start - 1] == 0, scale);
+            }
             if (type == 0x26 || type == 0x6D || type == 0x6F || type == 0x68)
             {
                 // INTN, FLTN, DATETIMEN, BITN: maximum length, then length and value.

@@ -62,10 +62,13 @@ namespace Solvatec.Data.Tests
         {
             using (IConnectionDAO dao = Open(kind))
             {
-                dao.ExecuteNonQuery("CREATE TABLE Product (Id int PRIMARY KEY, Name nvarchar(50), Price float, Added datetime, Stock bigint)");
+                dao.ExecuteNonQuery("CREATE TABLE Product (Id int PRIMARY KEY, Name nvarchar(50), Price float, Added datetime, Stock bigint, Cost decimal(10,2))");
                 Assert.Equal(1, Insert(dao, 1, "Bolt"));
                 Assert.Equal(1, Insert(dao, 2, DBNull.Value));
                 Assert.Equal(2, dao.ExecuteNonQuery("UPDATE Product SET Stock = 5000000000"));
+                Assert.Equal(1, dao.ExecuteNonQuery("UPDATE Product SET Cost = @cost WHERE Id = 1",
+                    new List<IDataParameter> { new SqlParameter("@cost", 12.5m) }));
+                Assert.Equal(12.5, dao.ExecuteScalar("SELECT Cost FROM Product WHERE Id = 1"));
 
                 Assert.Equal(2, dao.ExecuteScalar("SELECT COUNT(*) FROM Product"));
                 Assert.Equal("Bolt", dao.ExecuteScalar("SELECT Name FROM Product WHERE Id = @id",
